@@ -1,0 +1,6 @@
+namespace Advanced.Simulation
+{
+    class Simulation
+    {
+    }
+}
