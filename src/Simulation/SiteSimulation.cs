@@ -455,11 +455,11 @@ namespace Advanced.Simulation.Site
                         AdvancedPcMessage sendPCmessage = new AdvancedPcMessage();
                         PanelCapability panelCapabilityMessage = new PanelCapability(0, 0);
                         panelCapabilityMessage.PrepareToSend(ref sendPCmessage);
-                        communication.AddOutMessage(sendPCmessage);
                         lock (stateLock)
                         {
                             state = SimulationState.WaitForCapability;
                         }
+                        communication.AddOutMessage(sendPCmessage);
 
                         break;
                     case SimulationState.ProcessCapability:
@@ -503,12 +503,12 @@ namespace Advanced.Simulation.Site
                         sendPCmessage = new AdvancedPcMessage();
                         Advanced.Message.PC.StartSimulation simulationMessage = new Advanced.Message.PC.StartSimulation();
                         simulationMessage.PrepareToSend(ref sendPCmessage);
-                        communication.AddOutMessage(sendPCmessage);
                         tickTimer.Enabled = true;
                         lock (stateLock)
                         {
                             state = SimulationState.WaitForSimulationStarted;
                         }
+                        communication.AddOutMessage(sendPCmessage);
 
                         break;
                     case SimulationState.ProcessSimulationStarted:

@@ -2,6 +2,10 @@ namespace Advanced.Simulation.Site {
     using DevExpress.Xpo;
 
     public class ZoneDetail : XPObject {
+        public enum ZoneState : uint {
+            ZoneNormal = 0
+        }
+
         public ushort Number {
             get;
             set;

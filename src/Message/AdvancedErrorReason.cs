@@ -1,0 +1,8 @@
+namespace Advanced.Message
+{
+    public enum AdvancedErrorReason
+    {
+        TPSInvalid,
+        UserLevelError
+    }
+}

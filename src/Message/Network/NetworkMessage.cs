@@ -1,0 +1,12 @@
+namespace Advanced.Message.Network
+{
+    public class NetworkMessage
+    {
+        public object Item { get; set; }
+
+        public int MyLength
+        {
+            get { return ((NetworkMessageItem) Item).ToArray().Length; }
+        }
+    }
+}

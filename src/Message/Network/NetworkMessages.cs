@@ -1,0 +1,7 @@
+namespace Advanced.Message.Network
+{
+    public class NetworkMessages
+    {
+        public NetworkMessage[] Items { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Advanced.Message.Network
+{
+    public enum SearchDirection : byte
+    {
+        aptFORWARD,
+        aptBACKWARD
+    }
+}

@@ -1,0 +1,7 @@
+namespace Advanced.Message.Network
+{
+    public enum frameType : byte
+    {
+        DtNoE = 0x01
+    }
+}

@@ -1,0 +1,7 @@
+namespace ServiceTool.DataAccess
+{
+    public class DatabaseConnection
+    {
+        public string DatabasePath { get; set; }
+    }
+}
