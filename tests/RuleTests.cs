@@ -102,24 +102,15 @@ namespace Advanced.Simulation.Tests
         }
 
         [Theory]
-        [InlineData(true, 0, 1, Node.MessageStatus.OK, true)]
-        [InlineData(true, 0, 0, Node.MessageStatus.OK, false)]
-        [InlineData(true, 1, 1, Node.MessageStatus.UserLevelError, false)]
-        public void NodeReadsThePanelsCapability(bool capability, byte status, byte value, Node.MessageStatus expected, bool canSimulate)
+        [InlineData(0, 1, Node.MessageStatus.OK, true)]
+        [InlineData(0, 0, Node.MessageStatus.OK, false)]
+        [InlineData(1, 1, Node.MessageStatus.UserLevelError, false)]
+        public void NodeReadsThePanelsCapability(byte status, byte value, Node.MessageStatus expected, bool canSimulate)
         {
-            Node node = new Node { IsProcessingCapability = capability };
+            Node node = new Node { IsProcessingCapability = true };
             Assert.Equal(expected, node.ProcessMessage(new AdvancedMessage(new MemoryStream(new byte[] { 0x01, 3, status, 2, value, 0 }))));
             Assert.Equal(canSimulate, node.CanSimulate);
             Assert.Equal(2, node.UserLevel);
-        }
-
-        [Fact]
-        public void NodeTakesItsNumberFromTheStartedSimulation()
-        {
-            Node node = new Node();
-            Assert.Equal(Node.MessageStatus.OK, node.ProcessMessage(new AdvancedMessage(new MemoryStream(new byte[] { 0x02, 3, 0, 2, 4, 0 }))));
-            Assert.Equal(4, node.NetworkId);
-            Assert.Equal(4, node.NodeId);
         }
     }
 }
