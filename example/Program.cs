@@ -17,6 +17,8 @@ namespace Advanced.Simulation.Example
 
         private static SiteSimulation simulation;
         private static CommunicationService communication;
+        private static Dictionary<string, Action<List<int>>> pointJobs;
+        private static Dictionary<string, Action> clears;
         private static string panelHost = "localhost";
         private static int panelPort = 5000;
 
@@ -47,6 +49,15 @@ namespace Advanced.Simulation.Example
             simulation.LoadFileComplete += (sender, e) => Console.WriteLine("loaded {0}", e.FileName);
             simulation.SimulationStarted += (sender, e) => Console.WriteLine("simulation started");
             simulation.SimulationFailed += (sender, e) => Console.WriteLine("simulation failed: {0}, user level {1}", e.Reason, e.UserLevel);
+            pointJobs = new Dictionary<string, Action<List<int>>>
+            {
+                { "activate", simulation.SimulateActivate }, { "fault", simulation.SimulateFault }, { "normal", simulation.SimulateNormal },
+                { "disable", simulation.SimulateDisable }, { "enable", simulation.SimulateEnable }
+            };
+            clears = new Dictionary<string, Action>
+            {
+                { "all", simulation.ClearAll }, { "active", simulation.ClearActive }, { "fault", simulation.ClearFault }, { "disabled", simulation.ClearDisabled }
+            };
             if (siteFile != null)
             {
                 Run("load " + siteFile);
@@ -61,15 +72,6 @@ namespace Advanced.Simulation.Example
 
         private static void Run(string line)
         {
-            Dictionary<string, Action<List<int>>> pointJobs = new Dictionary<string, Action<List<int>>>
-            {
-                { "activate", simulation.SimulateActivate }, { "fault", simulation.SimulateFault }, { "normal", simulation.SimulateNormal },
-                { "disable", simulation.SimulateDisable }, { "enable", simulation.SimulateEnable }
-            };
-            Dictionary<string, Action> clears = new Dictionary<string, Action>
-            {
-                { "all", simulation.ClearAll }, { "active", simulation.ClearActive }, { "fault", simulation.ClearFault }, { "disabled", simulation.ClearDisabled }
-            };
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string job = words.Length == 0 ? "" : words[0];
             try
