@@ -27,6 +27,7 @@ namespace Advanced.Simulation.Tests
             Assert.True(SpinWait.SpinUntil(() => loaded != null, 10000));
 
             Assert.Equal("site.ncf", loaded.FileName);
+            Assert.True(loaded.Success);
             IndexedItem[] nodes = simulation.SiteItems.Cast<IndexedItem>().Where(item => item.Parent == null).ToArray();
             Assert.Equal(new[] { "Main Panel", "East Wing", "West Wing" }, nodes.Select(node => node.Name));
             Assert.Equal(new byte[] { 1, 2 }, nodes[1].Children.Select(loop => loop.Number));
@@ -35,6 +36,11 @@ namespace Advanced.Simulation.Tests
                     .Select(point => point.PointIndex + " " + point.Zone + " " + point.Address));
             Assert.Equal(new[] { "East corridor", "East plant room", "East stairs" },
                 nodes[1].Children.SelectMany(loop => loop.Zones.Cast<ZoneDetail>()).Select(zone => zone.Name));
+
+            loaded = null;
+            simulation.LoadFile(new NCFFile { Nodes = null });
+            Assert.True(SpinWait.SpinUntil(() => loaded != null, 10000));
+            Assert.False(loaded.Success);
         }
 
         [Theory]

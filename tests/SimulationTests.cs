@@ -111,10 +111,11 @@ namespace Advanced.Simulation.Tests
         [Theory]
         [InlineData("--no-simulate", AdvancedErrorReason.TPSInvalid, 0)]
         [InlineData("--refuse", AdvancedErrorReason.UserLevelError, 2)]
+        [InlineData("--refuse-start", AdvancedErrorReason.UserLevelError, 2)]
         public void ARefusingPanelFailsTheSimulation(string refusal, AdvancedErrorReason reason, int userLevel)
         {
             Start(refusal, "--user-level", "2");
-            Assert.False(simulation.IsRunning);
+            Assert.False(simulation.IsRunning || started);
             Assert.Equal(reason, Assert.Single(failures).Reason);
             Assert.Equal(userLevel, failures[0].UserLevel);
         }
@@ -127,6 +128,8 @@ namespace Advanced.Simulation.Tests
             AwaitZone(2, zone => zone.InFire && !zone.InDoubleKnockFire);
             byte[] alarm = Next(networkMessageId.RmcNEW_POINT_ALARM, message => Number(message, 2, 2) == 1).Message;
             Assert.Equal((byte) Point.VisibleState.Fire, alarm[16]);
+            simulation.SimulateNormal(Oid(2, 2));
+            AwaitZone(2, zone => zone.InFire && !zone.InDoubleKnockFire);
             simulation.SimulateActivate(Oid(2, 2));
             AwaitZone(2, zone => zone.InDoubleKnockFire);
 
@@ -134,6 +137,10 @@ namespace Advanced.Simulation.Tests
             byte[] keys = Next(networkMessageId.RmcCONTROL_KEYS, message => true).Message;
             Assert.Equal(ControlKey.GetKey(Point.VisibleState.Control1), keys[3]);
             Assert.Equal(2, Number(keys, 4, 2));
+
+            // An alarm too long to share a frame goes alone, behind the frames already queued.
+            simulation.SimulateActivate(new List<int> { PointAt(3, 1).Oid, PointAt(3, 3).Oid });
+            Next(networkMessageId.RmcNEW_POINT_ALARM, message => message[4] == 3 && Number(message, 2, 2) == 2);
 
             Thread.Sleep(500);
             int before = MessagesOtherThanNoMoreMessages();

@@ -177,10 +177,10 @@ namespace Advanced.Simulation.Site
             return sectorId;
         }
 
-        private Byte GetNodeForZone(UInt16 zone)
+        private Byte GetNodeForZone(Session querySession, UInt16 zone)
         {
             byte nodeId = 0;
-            foreach (ZoneDetail zoneDetail in new XPQuery<ZoneDetail>(mainSession).Where(zoneDetail => zoneDetail.Number == zone).Take(1))
+            foreach (ZoneDetail zoneDetail in new XPQuery<ZoneDetail>(querySession).Where(zoneDetail => zoneDetail.Number == zone).Take(1))
             {
                 nodeId = zoneDetail.NodeId;
             }
@@ -217,7 +217,7 @@ namespace Advanced.Simulation.Site
             PointDetail pointDetail = new PointDetail();
             pointDetail.Zone = zone;
             pointDetail.PointIndex = 0;
-            pointDetail.NodeId = GetNodeForZone(zone);
+            pointDetail.NodeId = GetNodeForZone(searchSession, zone);
             IEnumerable<PointDetail> pointEnumerator = null;
 
             int conditionLowerWord = (Int32) (condition & 0x0000FFFF);
@@ -292,7 +292,7 @@ namespace Advanced.Simulation.Site
                     switch ((Point.PointState) point.State)
                     {
                         case Point.PointState.FireKnockdown:
-                            if (panelZone.IsInFire(zoneDetail.State) == false)
+                            if (panelZone.IsInFire(panelZone.State) == false)
                             {
                                 panelZone.InFire = true;
                             }
@@ -512,16 +512,16 @@ namespace Advanced.Simulation.Site
 
                         break;
                     case SimulationState.ProcessSimulationStarted:
-                        if (SimulationStarted != null)
-                        {
-                            SimulationStarted(this, new EventArgs());
-                        }
-
                         connectedNode = new ServiceTool.Domain.Node();
                         AdvancedMessage simulationStartedMessage = new AdvancedMessage(message);
                         Node.MessageStatus simulationStatus = connectedNode.ProcessMessage(simulationStartedMessage);
                         if (simulationStatus == Node.MessageStatus.OK)
                         {
+                            if (SimulationStarted != null)
+                            {
+                                SimulationStarted(this, new EventArgs());
+                            }
+
                             state = SimulationState.ChangeToNetworkProtocol;
                         }
                         else
@@ -556,9 +556,19 @@ namespace Advanced.Simulation.Site
             receivedMessageTimer.Enabled = false;
             tickTimer.Dispose();
             receivedMessageTimer.Dispose();
+            messageInThread.Join();
+            messageOutThread.Join();
             connectedNode = null;
-            messageOutQueue.Clear();
-            messageInQueue.Clear();
+            lock (outQueueLock)
+            {
+                messageOutQueue.Clear();
+            }
+
+            lock (inQueueLock)
+            {
+                messageInQueue.Clear();
+            }
+
             state = SimulationState.Idle;
         }
 
@@ -1101,6 +1111,7 @@ namespace Advanced.Simulation.Site
                             }
 
                             networkFrame = CreateNetworkFrame(sendingNodeId, sectorId);
+                            networkMessages = new NetworkMessages();
                             Thread.Sleep(50);
                         }
                     }
@@ -1343,7 +1354,7 @@ namespace Advanced.Simulation.Site
             {
                 FileLoadedEventArgs eventArgs = new FileLoadedEventArgs();
                 eventArgs.Cancelled = e.Cancelled;
-                eventArgs.Success = true;
+                eventArgs.Success = e.Error == null;
                 eventArgs.FileName = ncfFile.Name;
                 LoadFileComplete(this, eventArgs);
             }

@@ -24,6 +24,7 @@ namespace Advanced.Simulation.Panel
         private readonly byte node = 1;
         private readonly byte userLevel = 3;
         private readonly bool refuse;
+        private readonly bool refuseStart;
         private readonly bool canSimulate = true;
         private readonly AdvancedNetworkProtocol network = new AdvancedNetworkProtocol();
         private readonly object sendLock = new object();
@@ -41,7 +42,7 @@ namespace Advanced.Simulation.Panel
             get { return ((IPEndPoint) listener.LocalEndpoint).Port; }
         }
 
-        // [--port N] [--node N] [--user-level N] [--refuse] [--no-simulate]
+        // [--port N] [--node N] [--user-level N] [--refuse] [--refuse-start] [--no-simulate]
         public Panel(params string[] args)
         {
             int port = 5000;
@@ -61,11 +62,14 @@ namespace Advanced.Simulation.Panel
                     case "--refuse":
                         refuse = true;
                         break;
+                    case "--refuse-start":
+                        refuseStart = true;
+                        break;
                     case "--no-simulate":
                         canSimulate = false;
                         break;
                     default:
-                        throw new ArgumentException("usage: [--port N] [--node N] [--user-level N] [--refuse] [--no-simulate]");
+                        throw new ArgumentException("usage: [--port N] [--node N] [--user-level N] [--refuse] [--refuse-start] [--no-simulate]");
                 }
             }
 
@@ -208,11 +212,12 @@ namespace Advanced.Simulation.Panel
         private void Answer(AdvancedPcProtocol pc, byte command)
         {
             byte value = command == PanelCapability.Command ? (byte) (canSimulate ? 1 : 0) : node;
-            AdvancedPcMessage answer = new AdvancedPcMessage { Command = command, Data = new byte[] { (byte) (refuse ? 1 : 0), userLevel, value } };
+            bool refused = refuse || (refuseStart && command == StartSimulation.Command);
+            AdvancedPcMessage answer = new AdvancedPcMessage { Command = command, Data = new byte[] { (byte) (refused ? 1 : 0), userLevel, value } };
             lock (sendLock)
             {
                 AdvancedProtocol.Write(link, pc.GetFrame(answer));
-                inNetworkProtocol = command == StartSimulation.Command && !refuse;
+                inNetworkProtocol = command == StartSimulation.Command && !refused;
             }
         }
 

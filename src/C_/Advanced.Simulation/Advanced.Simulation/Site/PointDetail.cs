@@ -7,6 +7,9 @@ namespace Advanced.Simulation.Site
         [Association("ItemPoints")]
         public IndexedItem Item;    // Item to which this point belongs to
 
+        [Association("NodePoints")]
+        public SiteNode Node;       // Site node to which this point belongs to
+
         // Properties for directory item
         public ushort PointIndex       { get; set; }
         public byte NodeId             { get; set; }

@@ -20,6 +20,7 @@ namespace Advanced.Simulation.Site
         public byte ChangeSeconds    { get; set; }
         public byte Changes          { get; set; }
 
+        [Association("NodePoints", typeof(PointDetail))]
         public XPCollection Points
         {
             get {  return GetCollection("Points");  }
