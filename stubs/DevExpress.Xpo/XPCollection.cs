@@ -30,8 +30,7 @@ namespace DevExpress.Xpo
         {
             this.owner = owner;
             session = owner.Session;
-            AssociationAttribute attribute = property.GetCustomAttribute<AssociationAttribute>();
-            association = attribute == null ? null : attribute.Name;
+            association = property.GetCustomAttribute<AssociationAttribute>().Name;
             Aggregated = property.IsDefined(typeof(AggregatedAttribute));
             objects = new List<object>();
         }
@@ -55,7 +54,7 @@ namespace DevExpress.Xpo
             {
                 objects.Add(newObject);
                 List<MemberInfo> otherSide = newObject.GetType().GetMembers(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(member => association != null && member.GetCustomAttributes<AssociationAttribute>().Any(other => other.Name == association)).ToList();
+                    .Where(member => member.GetCustomAttributes<AssociationAttribute>().Any(other => other.Name == association)).ToList();
                 MemberInfo reference = otherSide.FirstOrDefault(member => !typeof(XPCollection).IsAssignableFrom(XPObject.GetMemberType(member)));
                 if (reference != null)
                 {
