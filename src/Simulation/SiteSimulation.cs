@@ -151,7 +151,7 @@ namespace Advanced.Simulation.Site
         {
             foreach(PointDetail point in item.Points)
             {
-                point.BaseMeasurement = (Byte) Advanced.Data.Data.GetBaseMeasurement(point.Measurement);
+                point.BaseMeasurement = Advanced.Data.Data.GetBaseMeasurement(point.Measurement);
                 point.Enabled = true;
             }
 
@@ -164,7 +164,7 @@ namespace Advanced.Simulation.Site
 
         private Byte GetSectorId(Session querySession, Byte nodeId)
         {
-            Byte sectorId = (Byte) 0;
+            Byte sectorId = 0;
             if (nodeId != 0)
             {
                 foreach (IndexedItem node in new XPQuery<IndexedItem>(querySession).Where(item => item.Number == nodeId &&
@@ -190,14 +190,12 @@ namespace Advanced.Simulation.Site
 
         public int GetLoopNumber(object dataRecord)
         {
-            int loop = ((IndexedItem) dataRecord).Number;
-            return loop;
+            return ((IndexedItem) dataRecord).Number;
         }
 
         public Byte GetProductCode(object dataRecord)
         {
-            byte productCode = ((IndexedItem) dataRecord).ProductCode;
-            return productCode;
+            return ((IndexedItem) dataRecord).ProductCode;
         }
 
         private PointDetail SearchForPoint(Session searchSession, UInt16 zone, UInt16 Index)
@@ -433,8 +431,6 @@ namespace Advanced.Simulation.Site
 
         private void Simulate(object sender, DoWorkEventArgs e)
         {
-            AdBackgroundWorker worker = (AdBackgroundWorker) sender;
-
             connectedNode = null;
 
             System.Timers.Timer tickTimer = new System.Timers.Timer(1000);
@@ -1056,7 +1052,7 @@ namespace Advanced.Simulation.Site
 
             ContainsControlKeys containsControlKeys = new ContainsControlKeys();
             containsControlKeys.TargetNode = 0;
-            containsControlKeys.Keys = (Byte) ControlKey.GetKey((Point.VisibleState) pointDetail.VisibleState);
+            containsControlKeys.Keys = ControlKey.GetKey((Point.VisibleState) pointDetail.VisibleState);
             containsControlKeys.HomeZone = controlZone;
             SendMessage(session, nodeId, containsControlKeys);
         }
@@ -1077,7 +1073,7 @@ namespace Advanced.Simulation.Site
         private void SendMessages(Session session, byte sendingNodeId, List<object> messages)
         {
             byte sectorId;
-            NetworkFrame networkFrame = null;
+            NetworkFrame networkFrame;
             NetworkMessage networkMessage;
             int messageCount = 0;
             if (connectedNode != null)
@@ -1226,7 +1222,7 @@ namespace Advanced.Simulation.Site
         public void ProcessMessages(Session session, MemoryStream message)
         {
             MemoryStream entireMessages = new MemoryStream();
-            MemoryStream individualMessage = new MemoryStream();
+            MemoryStream individualMessage;
             if (message.Length >= 10)
             {
                 entireMessages.Write(message.GetBuffer(), 8, (Int32) message.Length - 10);
@@ -1429,7 +1425,7 @@ namespace Advanced.Simulation.Site
                             loopCounter = point.Loop; 
                             
                             loop = new IndexedItem();
-                            loop.Number = Convert.ToByte(point.Loop);
+                            loop.Number = point.Loop;
                             item.Children.Add(loop);
                         }
 
