@@ -198,11 +198,11 @@ namespace Advanced.Simulation.Site
             return ((IndexedItem) dataRecord).ProductCode;
         }
 
-        private PointDetail SearchForPoint(Session searchSession, UInt16 zone, UInt16 Index)
+        private PointDetail SearchForPoint(Session searchSession, UInt16 zone, UInt16 index)
         {
             PointDetail pointDetail = null;
             foreach (PointDetail point in new XPQuery<PointDetail>(searchSession).Where(point => point.Zone == zone &&
-                                                                                                 point.PointIndex == Index).OrderBy(point => point.PointIndex).Take(1))
+                                                                                                 point.PointIndex == index).OrderBy(point => point.PointIndex).Take(1))
             {
                 pointDetail = point;
             }
@@ -1112,9 +1112,9 @@ namespace Advanced.Simulation.Site
                         }
                     }
 
-                    ContainsNoMoreMessages nullMessage2 = new ContainsNoMoreMessages();
+                    ContainsNoMoreMessages lastNullMessage = new ContainsNoMoreMessages();
                     networkMessage = new NetworkMessage();
-                    networkMessage.Item = nullMessage2;
+                    networkMessage.Item = lastNullMessage;
                     Array.Resize(ref networkMessageList, messageCount + 1);
                     networkMessageList[messageCount] = networkMessage;
                     networkMessages.Items = networkMessageList;
@@ -1132,7 +1132,7 @@ namespace Advanced.Simulation.Site
             int length = 0;
             foreach (NetworkMessage message in messageList)
             {
-                length = length + message.MyLength;
+                length = length + message.Length;
             }
 
             return length;

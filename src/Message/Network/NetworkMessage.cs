@@ -4,7 +4,7 @@ namespace Advanced.Message.Network
     {
         public object Item { get; set; }
 
-        public int MyLength
+        public int Length
         {
             get { return ((NetworkMessageItem) Item).ToArray().Length; }
         }
